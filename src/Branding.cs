@@ -125,7 +125,7 @@ namespace DeskGrid
                     wc.Headers[HttpRequestHeader.UserAgent] = "DeskGrid/" + AppInfo.Version;
                     wc.Headers[HttpRequestHeader.CacheControl] = "no-cache";
                         // a unique address each time, so neither DeskGrid nor the web cache serves an old answer
-                        string json = wc.DownloadString(AppInfo.LatestJson + "?t=" + DateTime.UtcNow.Ticks);
+                        string json = wc.DownloadString(Prefs.Get("UpdateAddress", AppInfo.LatestJson) + "?t=" + DateTime.UtcNow.Ticks);
                     Info i = new Info();
                     i.Exe = Field(json, "exe");
                     i.Sha256 = Field(json, "sha256");

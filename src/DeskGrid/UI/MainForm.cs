@@ -210,79 +210,12 @@ namespace DeskGrid
             RibbonGroup guide = help.Group("Help");
             guide.Large("Start\nhere", "tutorial", delegate { mTabs.SelectedIndex = TabStart; },
                 "START HERE\nA short beginner's guide to grids, portals, roll-up, quick-hide, peek and rules.");
-            guide.Large("Watch the\nvideo", "play", delegate { FileOps.Open("https://belvelor.example/deskgrid/#video"); },
+            guide.Large("Watch the\nvideo", "play", delegate { FileOps.Open(AppInfo.Video); },
                 "WATCH THE VIDEO\nA 2-minute narrated tour of DeskGrid: organizing the desktop, dragging files, customizing grids,\nroll-up, quick-hide, Peek, Folder Portals, rules, settings and automatic updates. Opens in your web browser.");
-            guide.Large("User\nmanual", "help", delegate { FileOps.Open("https://belvelor.example/deskgrid/manual/"); },
+            guide.Large("User\nmanual", "help", delegate { FileOps.Open(AppInfo.Manual); },
                 "USER MANUAL\nOpens the full DeskGrid manual, with pictures, in your web browser:\nhttps://belvelor.example/deskgrid/manual/");
             guide.Large("What's\nnew", "history", delegate {
-                ShowText("What's new in DeskGrid",
-@"DeskGrid 1.3.1  (November 2026)
-  * Fixed: right-clicking the DeskGrid icon by the clock did nothing (the menu closed the instant it opened).
-
-DeskGrid 1.3.0  (November 2026)  -  important fix, please update
-  * Fixed: on Windows 11 24H2 and newer, grids could be invisible, so files moved into them by Organize my desktop
-    or by rules seemed to disappear (they were safe in the hidden DeskGrid folder). Grids now show on these versions,
-    stay put when you press Windows key + D, and still sit behind the windows you're working in.
-  * New safety check: before DeskGrid moves ANY file into a grid (Organize my desktop, rules, Sort desktop now) it proves
-    the grid is really showing on screen. If it can't, it moves nothing and tells you why.
-  * Security software friendly: quick-hide no longer uses a system-wide mouse hook or reads Explorer's memory
-    (tools such as SentinelOne and Huntress treat those as suspicious). It now uses standard Windows input.
-
-DeskGrid 1.2.1  (November 2026)
-  * DeskGrid now has its own page on belvelor.example/deskgrid, with the download, video, release notes and manual.
-    Help > User manual, Watch the video, About and the installer's Finish page now open it.
-
-DeskGrid 1.2.0  (November 2026)
-  * New: an installer (DeskGrid-Setup.exe). It needs no administrator password, adds DeskGrid to the Start menu,
-    starts it with Windows, and adds an uninstaller under Settings > Apps. The single-file DeskGrid.exe still works too.
-  * Uninstalling never deletes your files: the folder holding your grids' files is made visible on the desktop.
-  * Installing over a running copy closes it cleanly first, then starts the new one. Your grids are kept.
-  * Help > User manual and the About links now open the DeskGrid page on GitHub.
-
-DeskGrid 1.1.0  (November 2026)
-  * New name: DeskGrid. The boxes on your desktop are now called grids.
-  * If you used the earlier version, everything carries over by itself the first time 1.1.0 starts:
-    your grids, their files, rules, snapshots and settings.
-  * The ""Icons in a grid"" layout is now called ""Large icons"", so it isn't confused with grids.
-
-DeskGrid 1.0.2  (November 2026)
-  * American spelling throughout (color, organize, gray, centered...), in the program, manual and video.
-
-DeskGrid 1.0.1  (November 2026)
-  * New: Help > Watch the video - a 2-minute narrated tour of DeskGrid.
-  * New: Options > Install updates automatically (on by default). Updates are checked against their published
-    SHA-256 fingerprint before installing, and a notice by the clock tells you when it happened.
-  * Safer saving of your grids (no moment without a settings file; falls back to the backup copy if needed).
-  * Grids whose folders exist but whose settings were lost are rebuilt automatically, so files are never stranded.
-  * Removing a grid keeps it if any file couldn't be put back (for example, one that is open in a program).
-  * Items you drag or move back onto the desktop are no longer pulled straight back into a grid by a rule.
-  * Folders being copied onto the desktop are never moved while the copy is still running.
-  * Shortcuts that belong to all users go back to the Public Desktop when you remove their grid.
-  * Grids show correctly when a wallpaper slideshow or wallpaper app is running.
-  * Every part of the source code is now commented.
-
-DeskGrid 1.0.0  (November 2026)
-First release.
-  * Grids: shaded, see-through boxes for your desktop icons. Name them, color them, set how see-through
-    they are, pick the icon size, large-icon or list view and sort order.
-  * Drag files from the desktop, Explorer or another grid into a grid; drag them back out the same way.
-    Right-click an icon to open, rename, delete (Recycle Bin), cut/copy/paste, move to another grid, or see Properties.
-  * Roll-up: double-click a grid's title to shrink it to its title bar; point at it to peek inside.
-  * Lock a grid's position and size. Grids snap neatly to screen edges and to each other.
-  * Folder Portals: show any folder on the desktop and browse into its sub-folders.
-  * Rules sort new desktop files into grids automatically (by type, file ending or name pattern).
-    ""Organize my desktop"" builds grids and rules for everything on your desktop in one click.
-  * Quick-hide: double-click empty desktop to hide all grids and desktop icons, again to bring them back.
-  * Peek (Ctrl+Alt+Space): lifts every grid above your open windows.
-  * Icon looks: faded until you point at it, grayscale, or tinted with the grid color. Photo and video thumbnails.
-  * Snapshots of the whole layout; positions remembered separately for each monitor arrangement.
-  * Starts with Windows, lives in the notification area, and updates itself automatically (can be turned off in Options).
-
-Technical notes
-  * A normal grid keeps its files in Desktop\DeskGrid\<grid name> (a hidden folder inside your Desktop
-    folder, so OneDrive/File History still back it up). Portals move nothing.
-  * Settings: %AppData%\Dialsoft\DeskGrid\ (grids.txt, settings.txt, Snapshots).
-", "https://github.com/Belvelor/deskgrid-releases/blob/main/RELEASE_NOTES.md");
+                ShowText("What's new in DeskGrid", AppInfo.ReleaseNotes, AppInfo.NotesUrl);
             }, "WHAT'S NEW\nShows what changed in each version of DeskGrid.");
             guide.Large("Check for\nupdates", "refresh", async delegate { await mMgr.CheckForUpdates(true); },
                 "CHECK FOR UPDATES\nAsks Belvelor's download server whether a newer DeskGrid exists. If so, it shows what's new and asks before installing.\nDeskGrid also checks by itself when it starts and every 6 hours, and installs updates automatically (Options tab).");
@@ -833,7 +766,7 @@ DeskGrid lives in the notification area next to the clock. Closing this window k
                 L("roll up, hide with a double-click and sort automatically.", 142, false);
                 L("Icons: Microsoft Fluent UI System Icons (MIT).", 170, false).ForeColor = SystemColors.GrayText;
                 LinkLabel web = new LinkLabel { Text = "Website, video and manual", Location = new Point(80, 198), AutoSize = true, LinkBehavior = LinkBehavior.HoverUnderline };
-                web.LinkClicked += delegate { FileOps.Open("https://belvelor.example/deskgrid/"); };
+                web.LinkClicked += delegate { FileOps.Open(AppInfo.Site); };
                 d.Controls.Add(web);
                 LinkLabel shareLink = new LinkLabel { Text = "Share DeskGrid...", Location = new Point(260, 198), AutoSize = true, LinkBehavior = LinkBehavior.HoverUnderline };
                 shareLink.LinkClicked += delegate { using (ShareDialog sd = new ShareDialog()) sd.ShowDialog(d); };

@@ -3,6 +3,8 @@ using System.Drawing;
 using System.Windows.Forms;
 
 namespace DeskGrid.UI {
+    public enum ShareMethod { EmailApp, Gmail, Outlook, Messenger, WhatsApp, TextMessage, Teams, Facebook, LinkedIn }
+
     // Tell-a-friend feature. Builds a message with the DeskGrid download link and sends it with the
     // most popular services. Nothing is sent until the person who opens it presses Send in their own
     // mail or chat program (or pastes the clipboard into one).

@@ -1,0 +1,127 @@
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace DeskGrid.Tests
+{
+    /// <summary>Grids, saving and snapshots (GridManager part 1).</summary>
+    public class GridTests
+    {
+        [Fact]
+        public void NewGridGetsItsFolderShowsAndComesBackAfterARestart()
+        {
+            GridManager m = Desk.Start();
+            GridWindow a = m.NewGrid(null, null, null), b = m.NewGrid(null, null, null);
+            Assert.True(Directory.Exists(Path.Combine(Store.GridRoot, "New grid")));
+            Assert.Equal("New grid (2)", b.Data.Title);
+            Assert.True(Desk.Until(() => a.ProbeVisible() == true));
+            Assert.False(b.Bounds.IntersectsWith(a.FullBounds));
+            Desk.Stop(m);
+            Assert.Contains("title=New grid (2)", File.ReadAllText(Store.FilePath));
+
+            GridManager again = Desk.Start(false);
+            Assert.Equal(new[] { "New grid", "New grid (2)" }, again.Grids.Select(g => g.Data.Title));
+            Assert.Equal(a.FullBounds, again.Grids[0].Bounds);
+            Desk.Stop(again);
+        }
+
+        [Fact]
+        public void AGridFolderWithoutSettingsIsRebuiltAtStart()
+        {
+            Desk.Stop(Desk.Start());
+            Directory.CreateDirectory(Path.Combine(Store.GridRoot, "Lost"));
+            File.WriteAllText(Path.Combine(Store.GridRoot, "Lost", "kept.txt"), "k");
+            GridManager m = Desk.Start(false);
+            GridWindow lost = Assert.Single(m.Grids);
+            Assert.Equal("Lost", lost.Data.Title);
+            Assert.True(Desk.Until(() => lost.ItemCount == 1));
+            Desk.Stop(m);
+        }
+
+        [Fact]
+        public void RenamingAGridRenamesItsFolderWithItsFiles()
+        {
+            GridManager m = Desk.Start();
+            GridWindow g = m.NewGrid(null, null, null);
+            File.WriteAllText(Path.Combine(g.Data.Folder, "a.txt"), "a");
+            m.RenameGrid(g, "Work");
+            Assert.Equal(Path.Combine(Store.GridRoot, "Work"), g.Data.Folder);
+            Assert.True(File.Exists(Path.Combine(Store.GridRoot, "Work", "a.txt")));
+            Assert.False(Directory.Exists(Path.Combine(Store.GridRoot, "New grid")));
+            Desk.Stop(m);
+        }
+
+        [Fact]
+        public void RemovingAGridPutsItsFilesBackAndKeepsItWhileOneCannotMove()
+        {
+            GridManager m = Desk.Start();
+            GridWindow g = m.NewGrid(null, null, null), locked = m.NewGrid(null, "Busy", null);
+            File.WriteAllText(Path.Combine(g.Data.Folder, "one.txt"), "1");
+            File.WriteAllText(Path.Combine(g.Data.Folder, "two.txt"), "2");
+            // a shortcut that came from another desktop (the Public Desktop on Windows) goes back there
+            string publicDesktop = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "public-desktop")).FullName;
+            File.WriteAllText(Path.Combine(g.Data.Folder, "App.lnk"), "l");
+            Store.SetOrigin(Path.Combine(g.Data.Folder, "App.lnk"), Path.Combine(publicDesktop, "App.lnk"));
+            string open = Path.Combine(locked.Data.Folder, "open.txt");
+            File.WriteAllText(open, "o");
+
+            using (new FileStream(open, FileMode.Open, FileAccess.Read, FileShare.None))
+                m.RemoveGrid(locked, false);
+            Assert.Contains(locked, m.Grids);
+            Assert.True(File.Exists(open));
+
+            m.RemoveGrid(g, false);
+            Assert.DoesNotContain(g, m.Grids);
+            Assert.True(File.Exists(Path.Combine(Store.Desktop, "one.txt")) && File.Exists(Path.Combine(Store.Desktop, "two.txt")));
+            Assert.True(File.Exists(Path.Combine(publicDesktop, "App.lnk")));
+            Assert.False(Directory.Exists(g.Data.Folder));
+            Directory.Delete(publicDesktop, true);
+            Desk.Stop(m);
+        }
+
+        [Fact]
+        public void RestoringASnapshotBringsBackPlaceLookAndRules()
+        {
+            GridManager m = Desk.Start();
+            GridWindow g = m.NewGrid(null, null, null);
+            File.WriteAllText(Path.Combine(g.Data.Folder, "stays.txt"), "s");
+            m.Rules.Add(new SortRule { GridId = g.Data.Id, Value = "Pictures" });
+            Rectangle place = g.FullBounds;
+            Color color = g.Data.Color;
+            m.TakeSnapshot("Before");
+
+            g.PlaceAt(new Rectangle(40, 600, 200, 150));
+            m.BoundsChanged(g);
+            g.Data.Color = Color.Red;
+            m.Rules.Clear();
+            m.RestoreSnapshot(Assert.Single(m.SnapshotFiles()));
+
+            Assert.Equal(place, g.FullBounds);
+            Assert.Equal(color.ToArgb(), g.Data.Color.ToArgb());
+            Assert.Single(m.Rules);
+            Assert.True(File.Exists(Path.Combine(g.Data.Folder, "stays.txt")));
+            Desk.Stop(m);
+        }
+
+        [Fact]
+        public void RulesAndOptionsComeBackAfterARestart()
+        {
+            GridManager m = Desk.Start();
+            GridWindow g = m.NewGrid(null, null, null);
+            m.Rules.Add(new SortRule { GridId = g.Data.Id, Match = "name", Value = "Screenshot*" });
+            m.SaveSoon();
+            m.AutoSort = m.QuickHideOn = m.QuickHideIcons = m.RollOnHover = m.SnapToEdges = m.BrowseInPortals = m.AutoUpdate = false;
+            m.PeekKey = "CtrlShiftSpace";
+            Desk.Stop(m);
+
+            GridManager again = Desk.Start(false);
+            SortRule r = Assert.Single(again.Rules);
+            Assert.Equal("Screenshot*", r.Value);
+            Assert.Equal(again.Grids[0].Data.Id, r.GridId);
+            Assert.False(again.AutoSort || again.QuickHideOn || again.QuickHideIcons || again.RollOnHover || again.SnapToEdges || again.BrowseInPortals || again.AutoUpdate);
+            Assert.Equal("CtrlShiftSpace", again.PeekKey);
+            Desk.Stop(again);
+        }
+    }
+}
