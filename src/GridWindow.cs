@@ -249,7 +249,7 @@ namespace DeskGrid
                 return;
             try
             {
-                BeginInvoke((Action)(() => { mReloadTimer.Stop(); mReloadTimer.Start(); }));
+                BeginInvoke((Action)(() => { if (IsDisposed) return; mReloadTimer.Stop(); mReloadTimer.Start(); }));
             }
             catch { }
         }

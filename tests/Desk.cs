@@ -14,8 +14,12 @@ namespace DeskGrid.Tests
         public static string BinDir => Path.GetDirectoryName(typeof(GridManager).Assembly.Location);
 
         /// <summary>Empties the desktop and DeskGrid's settings, then starts DeskGrid's manager as the program does (without its window).</summary>
+        static readonly List<GridManager> sRunning = new List<GridManager>();
+
         public static GridManager Start(bool fresh = true)
         {
+            foreach (GridManager left in sRunning.ToList())
+                Stop(left);     // left running by a test that failed
             if (fresh)
                 foreach (string dir in new[] { Store.Desktop, Store.AppDataDir })
                 {
@@ -24,6 +28,7 @@ namespace DeskGrid.Tests
                 }
             GridManager m = new GridManager();
             m.Start(false, false);
+            sRunning.Add(m);
             Pump(300);
             return m;
         }
@@ -102,8 +107,15 @@ namespace DeskGrid.Tests
         /// <summary>Ends a manager as File > Exit does, without leaving anything behind for the next test.</summary>
         public static void Stop(GridManager m)
         {
+            sRunning.Remove(m);
             m.ExitApp();
             Pump(200);
+            // in the program the process ends here; in this one no timer of it may go on working
+            // (Mono restarts a disposed timer that a grid's pending reload starts)
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            foreach (object owner in m.Grids.Cast<object>().Concat(new[] { m }))
+                foreach (var f in owner.GetType().GetFields(flags))
+                    (f.GetValue(owner) as System.Windows.Forms.Timer)?.Stop();
         }
 
         /// <summary>Starts bin/DeskGrid.exe (or a copy) under mono with its own home folder.</summary>

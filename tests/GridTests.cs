@@ -55,21 +55,22 @@ namespace DeskGrid.Tests
         [Fact]
         public void RemovingAGridPutsItsFilesBackAndKeepsItWhileOneCannotMove()
         {
-            GridManager m = Desk.Start();
-            GridWindow g = m.NewGrid(null, null, null), locked = m.NewGrid(null, "Busy", null);
+            // a folder on another drive can't simply be moved onto the desktop: its grid must stay
+            string stuck = Directory.CreateDirectory("/dev/shm/deskgrid-busy/stuck").Parent.FullName;
+            Desk.Stop(Desk.Start());
+            Store.Save(new[] { new GridData { Title = "Busy", Folder = stuck } }, new SortRule[0]);
+            GridManager m = Desk.Start(false);
+            GridWindow busy = m.Grids.Single(), g = m.NewGrid(null, null, null);
             File.WriteAllText(Path.Combine(g.Data.Folder, "one.txt"), "1");
             File.WriteAllText(Path.Combine(g.Data.Folder, "two.txt"), "2");
             // a shortcut that came from another desktop (the Public Desktop on Windows) goes back there
             string publicDesktop = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "public-desktop")).FullName;
             File.WriteAllText(Path.Combine(g.Data.Folder, "App.lnk"), "l");
             Store.SetOrigin(Path.Combine(g.Data.Folder, "App.lnk"), Path.Combine(publicDesktop, "App.lnk"));
-            string open = Path.Combine(locked.Data.Folder, "open.txt");
-            File.WriteAllText(open, "o");
 
-            using (new FileStream(open, FileMode.Open, FileAccess.Read, FileShare.None))
-                m.RemoveGrid(locked, false);
-            Assert.Contains(locked, m.Grids);
-            Assert.True(File.Exists(open));
+            m.RemoveGrid(busy, false);
+            Assert.Contains(busy, m.Grids);
+            Assert.True(Directory.Exists(Path.Combine(stuck, "stuck")));
 
             m.RemoveGrid(g, false);
             Assert.DoesNotContain(g, m.Grids);
@@ -77,6 +78,7 @@ namespace DeskGrid.Tests
             Assert.True(File.Exists(Path.Combine(publicDesktop, "App.lnk")));
             Assert.False(Directory.Exists(g.Data.Folder));
             Directory.Delete(publicDesktop, true);
+            Directory.Delete(stuck, true);
             Desk.Stop(m);
         }
 

@@ -43,7 +43,7 @@ namespace DeskGrid.Tests
             // closing the window leaves DeskGrid running, and says so
             var said = Desk.Answer("OK");
             main.Close();
-            Assert.Contains("still running", said.Single());
+            Assert.Contains("keeps running", said.Single());
             Assert.NotNull(m.NewGrid(null, null, null));
             Desk.Stop(m);
         }

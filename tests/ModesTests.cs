@@ -43,7 +43,6 @@ namespace DeskGrid.Tests
 
             Process.Start("xdotool", "key Escape").WaitForExit();
             Assert.True(Desk.Until(() => !m.Peeking));
-            main.Close();
             Desk.Stop(m);
         }
 

@@ -27,9 +27,15 @@ namespace DeskGrid.Tests
 
         static void Kill(string exe)
         {
-            foreach (Process p in Process.GetProcessesByName("mono").Concat(Process.GetProcessesByName("DeskGrid")))
-                try { if (File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(exe)) p.Kill(); }
+            foreach (Process p in Process.GetProcesses().Where(p => CommandLine(p).Contains(exe)))
+                try { p.Kill(); p.WaitForExit(10000); }
                 catch { }
+        }
+
+        static string CommandLine(Process p)
+        {
+            try { return File.ReadAllText("/proc/" + p.Id + "/cmdline"); }
+            catch { return ""; }
         }
 
         [Fact]
@@ -65,11 +71,7 @@ namespace DeskGrid.Tests
                 {
                     Desk.Run(exe, home, "--startup");
                     Assert.True(Desk.Until(() => File.Exists(exe) && Sha(exe) == Sha(newer), 60000));
-                    Assert.True(Desk.Until(() => Process.GetProcesses().Any(p =>
-                    {
-                        try { string c = File.ReadAllText("/proc/" + p.Id + "/cmdline"); return c.Contains(exe) && c.Contains("--updated"); }
-                        catch { return false; }
-                    }), 30000));
+                    Assert.True(Desk.Until(() => Process.GetProcesses().Any(p => CommandLine(p).Contains(exe) && CommandLine(p).Contains("--updated")), 30000));
                 }
                 finally { Kill(exe); }
             }
