@@ -1365,7 +1365,7 @@ namespace DeskGrid
                     string parent = Path.GetDirectoryName(CurrentFolder.TrimEnd('\\'));
                     if (parent != null)
                         ShowFolder(parent, true);
-                }, "Shows the folder that contains this one.", true,
+                }, "Shows the folder that contains this one.", false,
                     !string.IsNullOrEmpty(CurrentFolder) && Path.GetDirectoryName(CurrentFolder.TrimEnd('\\')) != null));
             }
             m.Items.Add(MI("Open folder in Explorer", () => FileOps.Open(CurrentFolder), "Opens the folder behind this " + (portal ? "portal" : "grid") + " in File Explorer."));

@@ -49,6 +49,33 @@ namespace DeskGrid.Tests
             Assert.Equal(Path.Combine(Store.GridRoot, "Work"), g.Data.Folder);
             Assert.True(File.Exists(Path.Combine(Store.GridRoot, "Work", "a.txt")));
             Assert.False(Directory.Exists(Path.Combine(Store.GridRoot, "New grid")));
+
+            // a second "Work" gets the next free folder, and keeps it when named "Work" again (as leaving the Name box does)
+            GridWindow h = m.NewGrid(null, null, null);
+            m.RenameGrid(h, "Work");
+            Assert.Equal(Path.Combine(Store.GridRoot, "Work (2)"), h.Data.Folder);
+            m.RenameGrid(h, "Work");
+            Assert.Equal(Path.Combine(Store.GridRoot, "Work (2)"), h.Data.Folder);
+            Desk.Stop(m);
+        }
+
+        [Fact]
+        public void AnInstallMadeAsDeskScoutMovesOverWithItsGridsAtStart()
+        {
+            Desk.Stop(Desk.Start());
+            Directory.Delete(Store.AppDataDir, true);
+            Directory.Delete(Path.Combine(Store.Desktop, "DeskGrid"), true);
+            string oldRoot = Path.Combine(Store.Desktop, "Desk Scout Fences"), oldData = Path.Combine(Path.GetDirectoryName(Store.AppDataDir), "Desk Scout");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(oldRoot, "Work")).FullName, "plan.txt"), "p");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(oldData).FullName, "fences.txt"), "[fence]\nid=w1\ntitle=Work\nfolder=" + Path.Combine(oldRoot, "Work") + "\n");
+
+            Store.MigrateFromDeskScout();     // as the program does at its start, before the grids
+            GridManager m = Desk.Start(false);
+            GridWindow g = Assert.Single(m.Grids);
+            Assert.Equal(Path.Combine(Store.GridRoot, "Work"), g.Data.Folder);
+            Assert.True(g.Visible && Desk.Until(() => g.ItemCount == 1));
+            Assert.False(Directory.Exists(oldRoot) || Directory.Exists(oldData));
+            Assert.Contains("folder=" + Path.Combine(Store.GridRoot, "Work"), File.ReadAllText(Store.FilePath));
             Desk.Stop(m);
         }
 

@@ -49,6 +49,35 @@ namespace DeskGrid.Tests
         }
 
         [Fact]
+        public void TheActivityTabListsWhatDeskGridDidNewestFirst()
+        {
+            GridManager m = Desk.Start();
+            m.NewGrid(null, "Before", null);
+            MainForm main = Open(m);
+            m.NewGrid(null, "After", null);
+            ListView log = Desk.All(main).OfType<ListView>().Single(l => l.Columns.Count == 2 && l.Columns[1].Text == "What happened");
+            Assert.Equal(new[] { "Created the grid \"After\"", "Created the grid \"Before\"" }, log.Items.Cast<ListViewItem>().Take(2).Select(i => i.SubItems[1].Text));
+            Close(m, main);
+        }
+
+        [Fact]
+        public void FindOnScreenBlinksTheSelectedGridAndLeavesItShownEvenWhenAllWereHidden()
+        {
+            GridManager m = Desk.Start();
+            GridWindow g = m.NewGrid(null, null, null);
+            MainForm main = Open(m);
+            main.SelectGrid(g);
+            m.ToggleQuickHide();
+            int changes = 0;
+            g.VisibleChanged += delegate { changes++; };
+            Press(main, "Find on screen");
+            Assert.True(Desk.Until(() => changes >= 7));
+            Desk.Pump(500);
+            Assert.True(g.Visible && !m.AllHidden);
+            Close(m, main);
+        }
+
+        [Fact]
         public void TakeSnapshotAsksANameAndAnEmptyOneSavesNothing()
         {
             GridManager m = Desk.Start();

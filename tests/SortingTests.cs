@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 namespace DeskGrid.Tests
@@ -11,14 +12,29 @@ namespace DeskGrid.Tests
         public void OrganizeMyDesktopPutsEachKindIntoItsGridWithARule()
         {
             GridManager m = Desk.Start();
-            foreach (string f in new[] { "photo.png", "report.pdf", "App.lnk", "data.xyz", ".hidden" })
+            foreach (string f in new[] { "photo.png", "report.pdf", "App.lnk", "data.xyz", ".hidden", "clip.mp4", "song.mp3", "old.zip", "setup.msi" })
                 Desk.Put(f);
             Directory.CreateDirectory(Path.Combine(Store.Desktop, "Projects"));
-            var asked = Desk.Answer("Yes");
-            m.OrganizeDesktop(null);
-            Assert.Contains("Pictures:  1 item(s)", asked.Single());
+            // started from the main window, where it opens: the new grids keep clear of it
+            m.ShowMain(null, false);
+            Form main = Application.OpenForms.OfType<MainForm>().Single();
+            Desk.Pump(300);
 
-            foreach (var want in new[] { new[] { "Pictures", "photo.png" }, new[] { "Documents", "report.pdf" }, new[] { "Programs & shortcuts", "App.lnk" }, new[] { "Folders", "Projects" }, new[] { "Other", "data.xyz" } })
+            // a grid that can't be seen stops the plan, and the summary does not call that success
+            GridWindow pictures = m.NewGrid(null, "Pictures", null);
+            pictures.Hide();
+            Desk.Answer("Yes");
+            m.OrganizeDesktop(main);
+            Assert.True(File.Exists(Path.Combine(Store.Desktop, "photo.png")));
+            Assert.DoesNotContain(m.Activity, e => e.Item2.StartsWith("Organized"));
+            pictures.Show();
+
+            var asked = Desk.Answer("Yes");
+            m.OrganizeDesktop(main);
+            Assert.Contains("Pictures:  1 item(s)", asked.Single());
+            Assert.Contains(m.Activity, e => e.Item3 == 1 && e.Item2 == "Organized the desktop: 9 item(s) moved into 9 grid(s)");
+            foreach (var want in new[] { new[] { "Pictures", "photo.png" }, new[] { "Documents", "report.pdf" }, new[] { "Programs & shortcuts", "App.lnk" }, new[] { "Folders", "Projects" }, new[] { "Other", "data.xyz" },
+                                         new[] { "Videos", "clip.mp4" }, new[] { "Music", "song.mp3" }, new[] { "Archives", "old.zip" }, new[] { "Installers", "setup.msi" } })
             {
                 GridWindow g = m.Grids.Single(x => x.Data.Title == want[0]);
                 string p = Path.Combine(g.Data.Folder, want[1]);

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Xunit;
 
@@ -22,6 +24,81 @@ namespace DeskGrid.Tests
             ToolStripMenuItem mi = items.OfType<ToolStripMenuItem>().First(i => i.Text == path[0]);
             if (path.Length == 1) mi.PerformClick();
             else Choose(mi.DropDownItems, path.Skip(1).ToArray());
+        }
+
+        static Point Center(Rectangle r) { return new Point(r.X + r.Width / 2, r.Y + r.Height / 2); }
+
+        /// <summary>Drags with the real mouse (xdotool) from one point on the screen to another.</summary>
+        static void Drag(Point from, Point to)
+        {
+            Process p = Process.Start("xdotool", $"mousemove {from.X} {from.Y} sleep 0.3 mousedown 1 sleep 0.3 mousemove {from.X + 20} {from.Y + 20} sleep 0.5 mousemove {to.X - 10} {to.Y} sleep 0.5 mousemove {to.X} {to.Y} sleep 0.5 mouseup 1");
+            Assert.True(Desk.Until(() => p.HasExited));
+        }
+
+        /// <summary>A move or resize message, as Windows sends it while a grid's title or edge is dragged; returns the place the grid asked for.</summary>
+        static Rectangle Send(GridWindow g, int msg, int edge, Rectangle r)
+        {
+            IntPtr rect = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Native.RECT)));
+            Marshal.StructureToPtr(new Native.RECT { Left = r.Left, Top = r.Top, Right = r.Right, Bottom = r.Bottom }, rect, false);
+            typeof(GridWindow).GetMethod("WndProc", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(g, new object[] { Message.Create(g.Handle, msg, (IntPtr)edge, rect) });
+            Native.RECT o = Marshal.PtrToStructure<Native.RECT>(rect);
+            Marshal.FreeHGlobal(rect);
+            return Rectangle.FromLTRB(o.Left, o.Top, o.Right, o.Bottom);
+        }
+
+        /// <summary>One whole move or resize: Windows puts the grid where it asked to be.</summary>
+        static Rectangle MoveOrResize(GridWindow g, int msg, int edge, Rectangle to)
+        {
+            Send(g, Native.WM_ENTERSIZEMOVE, 0, Rectangle.Empty);
+            g.Bounds = Send(g, msg, edge, to);
+            Send(g, Native.WM_EXITSIZEMOVE, 0, Rectangle.Empty);
+            return g.Bounds;
+        }
+
+        [Fact]
+        public void FilesDroppedOnAGridMoveIntoItsFolderAndCanBeDraggedOnToAnotherGrid()
+        {
+            GridManager m = Desk.Start();
+            GridWindow a = m.NewGrid(null, "A", null), b = m.NewGrid(null, "B", null);
+            string[] files = { Desk.Put("one.txt"), Desk.Put("two.txt") };
+            // a file list dragged from another program (here a window of the test's own) and dropped on a grid
+            using (Form source = new Form { StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(100, 700, 200, 150), ShowInTaskbar = false })
+            {
+                source.MouseDown += delegate { source.DoDragDrop(new DataObject(DataFormats.FileDrop, files), DragDropEffects.Copy | DragDropEffects.Move | DragDropEffects.Link); };
+                source.Show();
+                Desk.Pump(300);
+                Drag(new Point(200, 775), Center(a.Bounds));
+            }
+            Assert.True(Desk.Until(() => a.ItemCount == 2));
+            Assert.True(File.Exists(Path.Combine(a.Data.Folder, "one.txt")) && File.Exists(Path.Combine(a.Data.Folder, "two.txt")));
+            Assert.False(File.Exists(files[0]) || File.Exists(files[1]));
+
+            var cells = (List<Rectangle>)typeof(GridWindow).GetField("mItemRects", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(a);
+            string first = Shown(a)[0];
+            Drag(a.PointToScreen(Center(cells[0])), Center(b.Bounds));
+            Assert.True(Desk.Until(() => b.ItemCount == 1 && a.ItemCount == 1));
+            Assert.Equal(new[] { first }, Shown(b));
+            Desk.Stop(m);
+        }
+
+        [Fact]
+        public void AMovedOrResizedGridSnapsToScreenEdgesAndGridsAndKeepsItsPlaceForThisScreen()
+        {
+            GridManager m = Desk.Start();
+            GridWindow a = m.NewGrid(null, null, null), b = m.NewGrid(null, null, null);
+            Rectangle wa = Screen.PrimaryScreen.WorkingArea, s = Screen.PrimaryScreen.Bounds;
+            Assert.Equal(new Rectangle(wa.Left, 400, b.Width, b.Height), MoveOrResize(b, Native.WM_MOVING, 0, new Rectangle(wa.Left + 7, 400, b.Width, b.Height)));
+            Assert.Equal(wa.Bottom, MoveOrResize(b, Native.WM_SIZING, Native.WMSZ_BOTTOM, Rectangle.FromLTRB(b.Left, b.Top, b.Right, wa.Bottom - 6)).Bottom);
+            // near another grid, a grid lines up with it, a small gap apart
+            Rectangle under = MoveOrResize(b, Native.WM_MOVING, 0, new Rectangle(a.Left + 5, a.Bottom + 13, 200, 200));
+            Assert.Equal(new Rectangle(a.Left, a.Bottom + 8, 200, 200), under);
+            Desk.Stop(m);
+            Assert.Contains("bounds." + s.Width + "x" + s.Height + "+" + s.X + "+" + s.Y + "=" + under.X + "," + under.Y + "," + under.Width + "," + under.Height, File.ReadAllText(Store.FilePath));
+
+            GridManager again = Desk.Start(false);
+            Assert.Equal(under, again.Grids[1].Bounds);
+            Desk.Stop(again);
         }
 
         [Fact]

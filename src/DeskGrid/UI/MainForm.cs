@@ -213,7 +213,7 @@ namespace DeskGrid
             guide.Large("Watch the\nvideo", "play", delegate { FileOps.Open(AppInfo.Video); },
                 "WATCH THE VIDEO\nA 2-minute narrated tour of DeskGrid: organizing the desktop, dragging files, customizing grids,\nroll-up, quick-hide, Peek, Folder Portals, rules, settings and automatic updates. Opens in your web browser.");
             guide.Large("User\nmanual", "help", delegate { FileOps.Open(AppInfo.Manual); },
-                "USER MANUAL\nOpens the full DeskGrid manual, with pictures, in your web browser:\nhttps://belvelor.example/deskgrid/manual/");
+                "USER MANUAL\nOpens the full DeskGrid manual, with pictures, in your web browser:\n" + AppInfo.Manual);
             guide.Large("What's\nnew", "history", delegate {
                 ShowText("What's new in DeskGrid", AppInfo.ReleaseNotes, AppInfo.NotesUrl);
             }, "WHAT'S NEW\nShows what changed in each version of DeskGrid.");
