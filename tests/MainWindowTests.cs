@@ -10,7 +10,7 @@ namespace DeskGrid.Tests
     /// <summary>The main window: its ribbon, tabs and dialogs, driven as a person would through the ribbon's buttons.</summary>
     public class MainWindowTests
     {
-        static MainForm Open(GridManager m)
+        internal static MainForm Open(GridManager m)
         {
             m.ShowMain(null, true);
             Desk.Pump(300);

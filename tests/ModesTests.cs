@@ -29,8 +29,7 @@ namespace DeskGrid.Tests
         {
             GridManager m = Desk.Start();
             GridWindow g = m.NewGrid(null, null, null);
-            m.ShowMain(null, false);
-            Form main = Application.OpenForms.OfType<MainForm>().Single();
+            Form main = MainWindowTests.Open(m);
             main.Bounds = Screen.PrimaryScreen.Bounds;
             Desk.Pump(500);
             Point title = new Point(g.Left + g.Width / 2, g.Top + 8);

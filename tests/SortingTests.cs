@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using Xunit;
 
 namespace DeskGrid.Tests
@@ -16,9 +15,7 @@ namespace DeskGrid.Tests
                 Desk.Put(f);
             Directory.CreateDirectory(Path.Combine(Store.Desktop, "Projects"));
             // started from the main window, where it opens: the new grids keep clear of it
-            m.ShowMain(null, false);
-            Form main = Application.OpenForms.OfType<MainForm>().Single();
-            Desk.Pump(300);
+            MainForm main = MainWindowTests.Open(m);
 
             // a grid that can't be seen stops the plan, and the summary does not call that success
             GridWindow pictures = m.NewGrid(null, "Pictures", null);
