@@ -38,7 +38,8 @@ namespace DeskGrid
         private readonly List<Rectangle> mItemRects = new List<Rectangle>();
         private readonly HashSet<string> mSelected = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private int mScroll, mContentHeight;
-        private int mHover = -1, mAnchor = -1, mDropHover = -1;
+        private int mHover = -1, mDropHover = -1;
+        private string mAnchor;   // where a shift-click selects from, by path: the list is re-read and re-sorted under it
         private bool mDropping;
         private Point mDragStart;
         private bool mDragArmed;
@@ -881,16 +882,17 @@ namespace DeskGrid
             string path = mItems[idx].Path;
             if (e.Button == MouseButtons.Left)
             {
-                if (shift && mAnchor >= 0)
+                int anchor = mItems.FindIndex(i => i.Path.Equals(mAnchor, StringComparison.OrdinalIgnoreCase));
+                if (shift && anchor >= 0)
                 {
                     if (!ctrl) mSelected.Clear();
-                    for (int i = Math.Min(mAnchor, idx); i <= Math.Max(mAnchor, idx); i++)
+                    for (int i = Math.Min(anchor, idx); i <= Math.Max(anchor, idx); i++)
                         mSelected.Add(mItems[i].Path);
                 }
                 else if (ctrl)
                 {
                     if (!mSelected.Remove(path)) mSelected.Add(path);
-                    mAnchor = idx;
+                    mAnchor = path;
                 }
                 else
                 {
@@ -899,7 +901,7 @@ namespace DeskGrid
                         mSelected.Clear();
                         mSelected.Add(path);
                     }
-                    mAnchor = idx;
+                    mAnchor = path;
                 }
                 mDragStart = e.Location;
                 mDragArmed = true;
@@ -908,7 +910,7 @@ namespace DeskGrid
             {
                 mSelected.Clear();
                 mSelected.Add(path);
-                mAnchor = idx;
+                mAnchor = path;
             }
             Render();
         }

@@ -8,7 +8,7 @@ namespace DeskGrid {
   internal static class Prefs {
     private static string FilePath => Path.Combine(Store.AppDataDir, "settings.txt");
 
-    private static Dictionary<string, string> Read() {
+    private static Dictionary<string, string> Read(bool orNull = false) {
       var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
       try {
         if (File.Exists(FilePath))
@@ -16,14 +16,15 @@ namespace DeskGrid {
             int eq = line.IndexOf('=');
             if (eq > 0) values[line.Substring(0, eq)] = line.Substring(eq + 1);
           }
-      } catch { }
+      } catch { if (orNull) return null; }
       return values;
     }
 
     public static string Get(string key, string def) => Read().TryGetValue(key, out var v) ? v : def;
 
     public static void Set(string key, string value) {
-      var values = Read();
+      var values = Read(true);
+      if (values == null) return;   // unreadable just now: rather keep the file than write this key alone
       values[key] = (value ?? "").Replace("\r", "").Replace("\n", " ");
       try {
         Directory.CreateDirectory(Store.AppDataDir);

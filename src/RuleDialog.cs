@@ -51,7 +51,7 @@ namespace DeskGrid {
       tExt.Text = rule.Match == "ext" ? rule.Value : "";
       tName.Text = rule.Match == "name" ? rule.Value : "";
       (rule.Match == "ext" ? rExt : rule.Match == "name" ? rName : rType).Checked = true;
-      cGrid.SelectedIndex = Math.Max(0, mGrids.FindIndex(f => f.Data.Id == rule.GridId));
+      cGrid.SelectedIndex = mGrids.Count == 0 ? -1 : Math.Max(0, mGrids.FindIndex(f => f.Data.Id == rule.GridId));
 
       EventHandler go = (s, e) => UpdateExample();
       foreach (var c in new Control[] { rType, rExt, rName, cCat, tExt, tName, cGrid }) {

@@ -118,6 +118,22 @@ namespace DeskGrid.Tests
             SortRule r = Assert.Single(m.Rules);
             Assert.Equal("ext", r.Match);
             Assert.Equal(".png; .jpg", r.Value);
+
+            // a rule whose grid was removed opens with no grid picked, and asks for one
+            m.RemoveGrid(m.Grids.Single(), false);
+            Desk.All(main).OfType<ListView>().Single(l => l.Columns[0].Text == "Files that...").Items[0].Selected = true;
+            Desk.When(f => f is RuleDialog, dlg =>
+            {
+                Desk.When(Desk.IsMessageBox, box =>
+                {
+                    errors.Add(Desk.Text(box));
+                    Desk.When(f => f == dlg && !Application.OpenForms.Cast<Form>().Any(Desk.IsMessageBox), again => Desk.Click(again, "Cancel"));
+                    Desk.Click(box, "OK");
+                });
+                Desk.Click(dlg, "OK");
+            });
+            Desk.Click(main, "Change...");
+            Assert.Equal("Pick the grid the files should go into.", errors.Last());
             Close(m, main);
         }
 

@@ -28,6 +28,22 @@ namespace DeskGrid.Tests
 
         static Point Center(Rectangle r) { return new Point(r.X + r.Width / 2, r.Y + r.Height / 2); }
 
+        /// <summary>Where a grid shows its item <paramref name="index"/>, on the screen.</summary>
+        static Point Cell(GridWindow g, int index)
+        {
+            return g.PointToScreen(Center(((List<Rectangle>)typeof(GridWindow).GetField("mItemRects", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(g))[index]));
+        }
+
+        /// <summary>Clicks an item with the real mouse, Shift held if asked; returns the names then selected.</summary>
+        static List<string> ClickItem(GridWindow g, int index, bool shift)
+        {
+            Point p = Cell(g, index);
+            Process x = Process.Start("xdotool", $"sleep 0.6 windowfocus --sync {g.Handle} {(shift ? "keydown shift " : "")}mousemove {p.X} {p.Y} click 1 keyup shift");
+            Assert.True(Desk.Until(() => x.HasExited));
+            Desk.Pump(200);
+            return ((HashSet<string>)typeof(GridWindow).GetField("mSelected", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(g)).Select(Path.GetFileName).OrderBy(n => n).ToList();
+        }
+
         /// <summary>Drags with the real mouse (xdotool) from one point on the screen to another.</summary>
         static void Drag(Point from, Point to)
         {
@@ -74,9 +90,8 @@ namespace DeskGrid.Tests
             Assert.True(File.Exists(Path.Combine(a.Data.Folder, "one.txt")) && File.Exists(Path.Combine(a.Data.Folder, "two.txt")));
             Assert.False(File.Exists(files[0]) || File.Exists(files[1]));
 
-            var cells = (List<Rectangle>)typeof(GridWindow).GetField("mItemRects", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(a);
             string first = Shown(a)[0];
-            Drag(a.PointToScreen(Center(cells[0])), Center(b.Bounds));
+            Drag(Cell(a, 0), Center(b.Bounds));
             Assert.True(Desk.Until(() => b.ItemCount == 1 && a.ItemCount == 1));
             Assert.Equal(new[] { first }, Shown(b));
             Desk.Stop(m);
@@ -114,8 +129,11 @@ namespace DeskGrid.Tests
             Assert.True(Desk.Until(() => g.ItemCount == 3));
             Assert.Equal(new[] { "z folder", "a.zip", "b.txt" }, Shown(g));
 
+            Assert.Equal(new[] { "a.zip" }, ClickItem(g, 1, false));
             Choose(g.GridMenu().Items, "Sort by", "Type (file ending)");
             Assert.Equal(new[] { "z folder", "b.txt", "a.zip" }, Shown(g));
+            // Shift selects from the item clicked before, wherever the new order put it
+            Assert.Equal(new[] { "a.zip", "b.txt", "z folder" }, ClickItem(g, 0, true));
             Choose(g.GridMenu().Items, "Sort by", "Size");
             Assert.Equal(new[] { "z folder", "a.zip", "b.txt" }, Shown(g));
             Choose(g.GridMenu().Items, "Sort by", "Reverse order");

@@ -41,17 +41,18 @@ namespace DeskGrid
                     if (Directory.Exists(it) && (folder.TrimEnd('\\') + "\\").StartsWith(it.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) continue; // moving a folder into itself
                     if (Directory.Exists(it))
                     {
-                        if (copy) FileSystem.CopyDirectory(it, dest, UIOption.AllDialogs, UICancelOption.DoNothing);
-                        else FileSystem.MoveDirectory(it, dest, UIOption.AllDialogs, UICancelOption.DoNothing);
+                        if (copy) FileSystem.CopyDirectory(it, dest, UIOption.AllDialogs, UICancelOption.ThrowException);
+                        else FileSystem.MoveDirectory(it, dest, UIOption.AllDialogs, UICancelOption.ThrowException);
                     }
                     else if (File.Exists(it))
                     {
-                        if (copy) FileSystem.CopyFile(it, dest, UIOption.AllDialogs, UICancelOption.DoNothing);
-                        else FileSystem.MoveFile(it, dest, UIOption.AllDialogs, UICancelOption.DoNothing);
+                        if (copy) FileSystem.CopyFile(it, dest, UIOption.AllDialogs, UICancelOption.ThrowException);
+                        else FileSystem.MoveFile(it, dest, UIOption.AllDialogs, UICancelOption.ThrowException);
                     }
                     else continue;
                     done++;
                 }
+                catch (OperationCanceledException) { }   // the user cancelled: not moved, nothing to say
                 catch (Exception ex) { MessageBox.Show("Couldn't " + (copy ? "copy " : "move ") + Path.GetFileName(it) + ":\r\n" + ex.Message, "DeskGrid", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             }
             return done;
@@ -91,7 +92,7 @@ namespace DeskGrid
             {
                 if (newName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return "A name can't contain any of these: \\ / : * ? \" < > |";
                 string dest = Path.Combine(Path.GetDirectoryName(path.TrimEnd('\\')), newName);
-                if (File.Exists(dest) || Directory.Exists(dest)) return "Something called \"" + newName + "\" is already there.";
+                if (!string.Equals(dest, path.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) && (File.Exists(dest) || Directory.Exists(dest))) return "Something called \"" + newName + "\" is already there.";
                 if (Directory.Exists(path)) Directory.Move(path, dest); else File.Move(path, dest);
                 return null;
             }

@@ -36,6 +36,8 @@ namespace DeskGrid
         private ToolStripStatusLabel mSbStatus, mSbUpdate;
         private Panel mGridPage;
         private GridWindow mSel;
+        private ContextMenuStrip mFileMenu;
+        private readonly List<Bitmap> mSwatches = new List<Bitmap>();
         private bool mLoading;
 
         private const int TabStart = 0, TabGrid = 1, TabRules = 2, TabOptions = 3, TabActivity = 4;
@@ -165,7 +167,7 @@ namespace DeskGrid
         private void BuildRibbon()
         {
             mRibbon = new Ribbon(mScale);
-            mRibbon.FileMenuClick += delegate(Point p) { FileMenu().Show(mRibbon, p); };
+            mRibbon.FileMenuClick += delegate(Point p) { mFileMenu?.Dispose(); mFileMenu = FileMenu(); mFileMenu.Show(mRibbon, p); };
             mRibbon.VersionText = "Version " + AppInfo.Version;
             mRibbon.VersionClick += ShowAbout;
             mRibbon.TutorialClick += delegate { mTabs.SelectedIndex = TabStart; };
@@ -629,6 +631,8 @@ DeskGrid lives in the notification area next to the clock. Closing this window k
             mGridList.BeginUpdate();
             ImageList il = mGridList.SmallImageList;
             il.Images.Clear();
+            mSwatches.ForEach(b => b.Dispose());
+            mSwatches.Clear();
             mGridList.Items.Clear();
             foreach (GridWindow f in list)
             {
@@ -641,6 +645,7 @@ DeskGrid lives in the notification area next to the clock. Closing this window k
                         using (Pen p = new Pen(Color.White, Math.Max(1, S(1.5f)))) gg.DrawRectangle(p, S(4), S(5), sw.Width - S(9), sw.Height - S(10));
                 }
                 il.Images.Add(sw);
+                mSwatches.Add(sw);
                 ListViewItem li = new ListViewItem(new[] { f.Data.Title + (f.Data.Kind == GridKind.Portal ? "  (portal)" : "") + (f.Data.Rolled ? "  ▴" : ""), f.ItemCount.ToString() }, il.Images.Count - 1) { Tag = f };
                 li.Selected = f == mSel;
                 mGridList.Items.Add(li);
