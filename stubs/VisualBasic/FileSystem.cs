@@ -1,6 +1,6 @@
 // Stand-in for Microsoft.VisualBasic.FileIO.FileSystem, which Debian's Mono lacks.
 // Used only when DeskGrid runs on Mono; on Windows the real Microsoft.VisualBasic assembly is used.
-// It holds just what src/Engine/FileOps.cs calls. There are no dialogs here: the UI options are
+// It holds just what src/FileOps.cs calls. There are no dialogs here: the UI options are
 // ignored, a file whose destination already exists throws IOException, and "recycling" moves the
 // item into the freedesktop Trash ($XDG_DATA_HOME/Trash, default ~/.local/share/Trash).
 using System;
