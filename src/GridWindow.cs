@@ -387,8 +387,7 @@ namespace DeskGrid
             bool unrolled = !Data.Rolled || PeekUnrolled || mMgr.Peeking;
             Rectangle r = FullBounds;
             int h = unrolled ? r.Height : TitleH;
-            Rectangle cur = Bounds;
-            if (cur != new Rectangle(r.X, r.Y, r.Width, h))
+            if (Bounds != new Rectangle(r.X, r.Y, r.Width, h))
                 SetBounds(r.X, r.Y, r.Width, h);
             Render();
         }
@@ -1260,10 +1259,7 @@ namespace DeskGrid
             ToolStripMenuItem moveTo = new ToolStripMenuItem("Move to") { ToolTipText = "Moves " + what + " to the desktop or into another grid." };
             moveTo.DropDownItems.Add(MI("Desktop", () => MoveSelectedTo(Store.Desktop, "the desktop"), "Puts " + what + " back on the plain desktop, outside any grid."));
             foreach (GridWindow f in mMgr.Grids.Where(f => f != this && f.Data.Kind == GridKind.Grid))
-            {
-                GridWindow ff = f;
-                moveTo.DropDownItems.Add(MI(f.Data.Title, () => MoveSelectedTo(ff.CurrentFolder, ff.Data.Title), "Moves " + what + " into the \"" + f.Data.Title + "\" grid."));
-            }
+                moveTo.DropDownItems.Add(MI(f.Data.Title, () => MoveSelectedTo(f.CurrentFolder, f.Data.Title), "Moves " + what + " into the \"" + f.Data.Title + "\" grid."));
             m.Items.Add(moveTo);
             m.Items.Add(new ToolStripSeparator());
             if (sel.Count == 1)
@@ -1314,11 +1310,8 @@ namespace DeskGrid
 
             ToolStripMenuItem seeThrough = new ToolStripMenuItem("See-through") { ToolTipText = "How much of the wallpaper shows through the grid background. Icons always stay solid." };
             foreach (int pct in new[] { 0, 15, 30, 45, 60, 75, 90, 100 })
-            {
-                int v = pct;
                 seeThrough.DropDownItems.Add(MI(pct == 100 ? "Solid" : (pct == 0 ? "Invisible background (icons only)" : pct + " % shaded"),
-                    () => { Data.Opacity = v; Changed(); }, null, Data.Opacity == pct, true));
-            }
+                    () => { Data.Opacity = pct; Changed(); }, null, Data.Opacity == pct, true));
             m.Items.Add(seeThrough);
 
             ToolStripMenuItem size = new ToolStripMenuItem("Icon size") { ToolTipText = "How big the icons in this grid are." };

@@ -726,10 +726,9 @@ DeskGrid lives in the notification area next to the clock. Closing this window k
             if (files.Count == 0) { m.Items.Add(new ToolStripMenuItem("No snapshots yet - click Take snapshot first") { Enabled = false }); return; }
             foreach (string f in files)
             {
-                string ff = f;
                 ToolStripMenuItem i = new ToolStripMenuItem(Path.GetFileNameWithoutExtension(f) + "    (" + File.GetLastWriteTime(f).ToString("g") + ")")
                 { ToolTipText = "Puts every grid back exactly as it was in this snapshot." };
-                i.Click += delegate { mMgr.RestoreSnapshot(ff); };
+                i.Click += delegate { mMgr.RestoreSnapshot(f); };
                 m.Items.Add(i);
             }
             m.Items.Add(new ToolStripSeparator());

@@ -19,7 +19,7 @@ namespace DeskGrid {
     public RuleDialog(GridManager mgr, SortRule rule)
       : base("Sorting rule", 480, 320, true, "OK") {
       mRule = rule;
-      mGrids = mgr.Grids.Cast<GridWindow>().Where(f => f.Data.Kind == GridKind.Grid).ToList();
+      mGrids = mgr.Grids.Where(f => f.Data.Kind == GridKind.Grid).ToList();
       var tips = new ToolTip { AutoPopDelay = 25000 };
 
       AddLabel("Send files that...", 12, 10, 0);
@@ -40,7 +40,7 @@ namespace DeskGrid {
 
       AddLabel("...into the grid:", 12, 140, 0);
       cGrid = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(160, 139), Width = 300 };
-      cGrid.Items.AddRange(mGrids.Select(f => (object)f.Data.Title).ToArray());
+      cGrid.Items.AddRange(mGrids.Select(f => f.Data.Title).ToArray());
       Controls.Add(cGrid);
       tips.SetToolTip(cGrid, "Matching files are moved into this grid. Only normal grids can receive files (not Folder Portals).");
 

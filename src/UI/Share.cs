@@ -163,10 +163,9 @@ namespace DeskGrid.UI {
                 b.Size = new Size(172, 34);
                 b.Location = new Point(14 + (i % 3) * 180, 402 + (i / 3) * 42);
                 b.Padding = new Padding(6, 0, 0, 0);
-                ShareMethod m = s.m;
-                b.Click += delegate { Send(m); };
+                b.Click += delegate { Send(s.m); };
                 mTips.SetToolTip(b, s.tip);
-                b.Tag = m;
+                b.Tag = s.m;
                 Controls.Add(b);
             }
 
