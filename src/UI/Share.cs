@@ -112,7 +112,7 @@ namespace DeskGrid.UI {
             AddLabel("Your name", 14, 142);
             tFromName = Box(14, 164, 260, Prefs.Get("ShareName", ""), "Signs the message so they know who it's from. DeskGrid remembers it for next time.");
             AddLabel("Subject (e-mail only)", 286, 142);
-            tSubject = Box(286, 164, 260, "Check out DeskGrid", "The subject line used for E-mail, Gmail and Outlook. The other services don't have a subject.");
+            tSubject = Box(286, 164, 260, Share.DefaultSubject, "The subject line used for E-mail, Gmail and Outlook. The other services don't have a subject.");
 
             // Message (editable).
             AddLabel("Message", 14, 198);
@@ -173,7 +173,7 @@ namespace DeskGrid.UI {
             lStatus = new Label();
             lStatus.Location = new Point(14, 530);
             lStatus.Size = new Size(532, 36);
-            lStatus.ForeColor = Color.FromArgb(0x10, 0x7c, 0x10);
+            lStatus.ForeColor = Theme.Success;
             Controls.Add(lStatus);
 
             copyMsg = new Button();
@@ -236,7 +236,7 @@ namespace DeskGrid.UI {
 
         void Send(ShareMethod m) {
             string body = tMessage.Text;
-            lStatus.ForeColor = Color.FromArgb(0x10, 0x7c, 0x10);
+            lStatus.ForeColor = Theme.Success;
             bool copied = Share.NeedsPaste(m) && Copy(body);
             try {
                 if (m == ShareMethod.TextMessage) {
@@ -261,7 +261,7 @@ namespace DeskGrid.UI {
                        ? "No e-mail program is set up on this PC. Try Gmail or Outlook (web), or Copy message."
                        : (copied ? "Couldn't open it, but the message is copied - paste it with Ctrl+V. (" + ex.Message + ")"
                                  : "Couldn't open it: " + ex.Message));
-                lStatus.ForeColor = Color.FromArgb(0xc4, 0x2b, 0x1c);
+                lStatus.ForeColor = Theme.Danger;
             }
         }
     }
