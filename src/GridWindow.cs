@@ -491,20 +491,20 @@ namespace DeskGrid
             List<Rectangle> targets = mMgr.SnapTargets(this);
             int bestX = int.MaxValue, bestY = int.MaxValue, dx = 0, dy = 0;
             foreach (Rectangle t in targets)
-                foreach (int e1 in new[] { t.Left, t.Right, t.Left - Px(8), t.Right + Px(8) })
+                foreach (int edgeX in new[] { t.Left, t.Right, t.Left - Px(8), t.Right + Px(8) })
                 {
                     if (moving || edge == Native.WMSZ_LEFT || edge == Native.WMSZ_TOPLEFT || edge == Native.WMSZ_BOTTOMLEFT)
-                        if (Math.Abs(r.Left - e1) < margin && Math.Abs(r.Left - e1) < bestX) { bestX = Math.Abs(r.Left - e1); dx = e1 - r.Left; }
+                        if (Math.Abs(r.Left - edgeX) < margin && Math.Abs(r.Left - edgeX) < bestX) { bestX = Math.Abs(r.Left - edgeX); dx = edgeX - r.Left; }
                     if (moving || edge == Native.WMSZ_RIGHT || edge == Native.WMSZ_TOPRIGHT || edge == Native.WMSZ_BOTTOMRIGHT)
-                        if (Math.Abs(r.Right - e1) < margin && Math.Abs(r.Right - e1) < bestX) { bestX = Math.Abs(r.Right - e1); dx = e1 - r.Right; }
+                        if (Math.Abs(r.Right - edgeX) < margin && Math.Abs(r.Right - edgeX) < bestX) { bestX = Math.Abs(r.Right - edgeX); dx = edgeX - r.Right; }
                 }
             foreach (Rectangle t in targets)
-                foreach (int e2 in new[] { t.Top, t.Bottom, t.Top - Px(8), t.Bottom + Px(8) })
+                foreach (int edgeY in new[] { t.Top, t.Bottom, t.Top - Px(8), t.Bottom + Px(8) })
                 {
                     if (moving || edge == Native.WMSZ_TOP || edge == Native.WMSZ_TOPLEFT || edge == Native.WMSZ_TOPRIGHT)
-                        if (Math.Abs(r.Top - e2) < margin && Math.Abs(r.Top - e2) < bestY) { bestY = Math.Abs(r.Top - e2); dy = e2 - r.Top; }
+                        if (Math.Abs(r.Top - edgeY) < margin && Math.Abs(r.Top - edgeY) < bestY) { bestY = Math.Abs(r.Top - edgeY); dy = edgeY - r.Top; }
                     if (moving || edge == Native.WMSZ_BOTTOM || edge == Native.WMSZ_BOTTOMLEFT || edge == Native.WMSZ_BOTTOMRIGHT)
-                        if (Math.Abs(r.Bottom - e2) < margin && Math.Abs(r.Bottom - e2) < bestY) { bestY = Math.Abs(r.Bottom - e2); dy = e2 - r.Bottom; }
+                        if (Math.Abs(r.Bottom - edgeY) < margin && Math.Abs(r.Bottom - edgeY) < bestY) { bestY = Math.Abs(r.Bottom - edgeY); dy = edgeY - r.Bottom; }
                 }
             if (moving)
             {
@@ -615,17 +615,17 @@ namespace DeskGrid
                     DrawGlyph(g, "\uE70D", glyph, new Rectangle(Width - Px(24), 0, Px(18), TitleH), fading ? 60 : 150); // collapse arrow
                     right = Width - Px(26);
                 }
-                string title2 = Data.Title;
+                string title = Data.Title;
                 if (Data.Kind == GridKind.Portal && mBack.Count > 0)
-                    title2 = Path.GetFileName(CurrentFolder.TrimEnd('\\'));
+                    title = Path.GetFileName(CurrentFolder.TrimEnd('\\'));
                 RectangleF tr = new RectangleF(left, 0, Math.Max(10, right - left), TitleH);
                 if (Data.TitleAlign == "center")
                 {
-                    float w = g.MeasureString(title2, titleFont).Width;
+                    float w = g.MeasureString(title, titleFont).Width;
                     if ((Width - w) / 2 >= left && (Width + w) / 2 <= right)
                         tr = new RectangleF(0, 0, Width, TitleH);
                 }
-                DrawShadowText(g, title2, titleFont, tr, Data.TitleAlign == "center" ? StringAlignment.Center : StringAlignment.Near,
+                DrawShadowText(g, title, titleFont, tr, Data.TitleAlign == "center" ? StringAlignment.Center : StringAlignment.Near,
                     1, fading ? 110 : 255);
             }
 

@@ -274,10 +274,10 @@ namespace DeskGrid
             org.FlatAppearance.BorderSize = 0;
             org.Click += delegate { mMgr.OrganizeDesktop(this); };
             mTips.SetToolTip(org, "The quickest start: DeskGrid makes a grid for each kind of thing on your desktop (Programs, Documents, Pictures...)\r\nand moves everything in. It shows you the plan first and asks before moving anything.");
-            Button new1 = new Button { Text = "Make one empty grid", AutoSize = true, Padding = new Padding(S(8), S(4), S(8), S(4)) };
-            new1.Click += delegate { SelectGrid(mMgr.NewGrid(null, null, null)); };
-            mTips.SetToolTip(new1, "Puts a single empty grid on the desktop. Drag icons into it yourself.");
-            row.Add(org); row.Add(new1);
+            Button newGrid = new Button { Text = "Make one empty grid", AutoSize = true, Padding = new Padding(S(8), S(4), S(8), S(4)) };
+            newGrid.Click += delegate { SelectGrid(mMgr.NewGrid(null, null, null)); };
+            mTips.SetToolTip(newGrid, "Puts a single empty grid on the desktop. Drag icons into it yourself.");
+            row.Add(org); row.Add(newGrid);
             v.Add(row, S(16));
 
             v.Add(new Label { Text = StartText, AutoSize = false, ForeColor = Theme.Text }, 0);
@@ -451,7 +451,7 @@ DeskGrid lives in the notification area next to the clock. Closing this window k
             mLoading = true;
             GridData d = f.Data;
             lKind.Text = d.Kind == GridKind.Portal ? "Folder Portal" : "Grid";
-            if (!tTitle.Focused || tTitle.Text.Trim() != d.Title) if (!tTitle.Focused) tTitle.Text = d.Title;
+            if (!tTitle.Focused) tTitle.Text = d.Title;
             int ci = Array.FindIndex(GridManager.Palette, p => p.Item2.ToArgb() == d.Color.ToArgb());
             cColor.SelectedIndex = ci >= 0 ? ci : GridManager.Palette.Length;
             int[] ops = { 0, 15, 30, 45, 60, 75, 90, 100 };
@@ -509,9 +509,9 @@ DeskGrid lives in the notification area next to the clock. Closing this window k
         {
             if (!mMgr.Grids.Any(f => f.Data.Kind == GridKind.Grid)) { MessageBox.Show(this, "Make a grid first - rules need a grid to send files into.", "Add rule"); return; }
             SortRule r = new SortRule { GridId = (mSel != null && mSel.Data.Kind == GridKind.Grid ? mSel : mMgr.Grids.First(f => f.Data.Kind == GridKind.Grid)).Data.Id };
-            using (RuleDialog bdlg = new RuleDialog(mMgr, r))
+            using (RuleDialog dlg = new RuleDialog(mMgr, r))
             {
-                if (bdlg.ShowDialog(this) != DialogResult.OK) return;
+                if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 mMgr.Rules.Add(r);
                 mMgr.Log("Added rule: " + r.Describe(), 1);
                 mMgr.SaveSoon();
@@ -523,8 +523,8 @@ DeskGrid lives in the notification area next to the clock. Closing this window k
         private void EditRule()
         {
             SortRule r = SelectedRule; if (r == null) return;
-            using (RuleDialog bdlg = new RuleDialog(mMgr, r))
-                if (bdlg.ShowDialog(this) == DialogResult.OK) { mMgr.SaveSoon(); OnChanged(); }
+            using (RuleDialog dlg = new RuleDialog(mMgr, r))
+                if (dlg.ShowDialog(this) == DialogResult.OK) { mMgr.SaveSoon(); OnChanged(); }
         }
 
         private void RemoveRule()

@@ -47,11 +47,11 @@ namespace DeskGrid.UI {
             var pa = System.Text.RegularExpressions.Regex.Split(a.Replace(",", ""), @"(\d+(?:\.\d+)?)");
             var pb = System.Text.RegularExpressions.Regex.Split(b.Replace(",", ""), @"(\d+(?:\.\d+)?)");
             for (int i = 0; i < Math.Min(pa.Length, pb.Length); i++) {
-                double da, db2; int c;
+                double da, db; int c;
                 if (i % 2 == 1 && double.TryParse(pa[i], System.Globalization.NumberStyles.Float,
                         System.Globalization.CultureInfo.InvariantCulture, out da) && double.TryParse(pb[i],
-                        System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out db2))
-                    c = da.CompareTo(db2);
+                        System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out db))
+                    c = da.CompareTo(db);
                 else c = string.Compare(pa[i], pb[i], StringComparison.CurrentCultureIgnoreCase);
                 if (c != 0) return c;
             }

@@ -249,8 +249,7 @@ namespace DeskGrid.UI {
                     return;
                 }
                 string url = Share.Url(m, tToMail.Text, tSubject.Text, body);
-                if (m == ShareMethod.EmailApp) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = url, UseShellExecute = true });
-                else System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = url, UseShellExecute = true });
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = url, UseShellExecute = true });
                 Status(m == ShareMethod.Messenger
                        ? "Message copied. In Messenger, choose the person, click the message box, press Ctrl+V and Send."
                        : m == ShareMethod.Facebook || m == ShareMethod.LinkedIn
