@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DeskGrid.Tests
 {
-    /// <summary>Grids, saving and snapshots (GridManager part 1).</summary>
+    /// <summary>Grids, saving and snapshots.</summary>
     public class GridTests
     {
         [Fact]

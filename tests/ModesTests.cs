@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DeskGrid.Tests
 {
-    /// <summary>Quick-hide, peek, start with Windows and checking for updates by hand (GridManager part 3).</summary>
+    /// <summary>Quick-hide, peek, start with Windows and checking for updates by hand.</summary>
     public class ModesTests
     {
         [Fact]

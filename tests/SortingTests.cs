@@ -4,7 +4,7 @@ using Xunit;
 
 namespace DeskGrid.Tests
 {
-    /// <summary>Organize my desktop, rules, automatic sorting, putting back, and the safety check (GridManager part 2).</summary>
+    /// <summary>Organize my desktop, rules, automatic sorting, putting back, and the safety check.</summary>
     public class SortingTests
     {
         [Fact]
